@@ -84,6 +84,9 @@ public class JWTService : BaseWebService, ITokenService
                     JsonSerializer.Deserialize<Dictionary<string, string>>(claim.Value);
             else if (claim.Type == nameof(user.Logins))
                 user.Logins = claim.Value.Split(',');
+            else if (claim.Type == nameof(user.RoleByBusiness))
+                user.RoleByBusiness =
+                    JsonSerializer.Deserialize<Dictionary<Guid, string>>(claim.Value) ?? new();
         }
 
         // A token without an id claim is treated as no user.

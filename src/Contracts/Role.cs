@@ -1,0 +1,8 @@
+namespace Melrinix.X.Auth.Contracts;
+
+public enum Role
+{
+    User,
+    MelrinixStaff,
+    Overlord
+}
