@@ -7,10 +7,7 @@ public abstract class BaseWebService
 {
     protected BaseWebService(IConfiguration configuration)
     {
-        Configuration = configuration;
     }
-
-    protected IConfiguration Configuration { get; }
 
     /// <summary>
     /// GETs the url and reads its JSON body with the default options; an answer that is not a
