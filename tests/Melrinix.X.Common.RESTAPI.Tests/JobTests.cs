@@ -110,14 +110,14 @@ public class JobTests : IClassFixture<ServiceFixture>
     [InlineData("role", "none")]
     public async Task NoUser_Is401(string path, string token)
     {
-        var tokens = new Dictionary<string, string?>
+        var signed = token switch
         {
-            ["expired"] = Token(minutes: -60),
-            ["foreign key"] = _fixture.Sign(new Claim[] { new("Id", UserId.ToString()) }, key: RSA.Create(2048)),
-            ["no id"] = _fixture.Sign(new Claim[] { new("Role", "Overlord") }),
-            ["none"] = null
+            "expired" => Token(minutes: -60),
+            "foreign key" => _fixture.Sign(new Claim[] { new("Id", UserId.ToString()) }, key: RSA.Create(2048)),
+            "no id" => _fixture.Sign(new Claim[] { new("Role", "Overlord") }),
+            _ => null
         };
-        var response = await GetAsync(path, tokens[token], BusinessId.ToString());
+        var response = await GetAsync(path, signed, BusinessId.ToString());
         Assert.Equal(HttpStatusCode.Unauthorized, response.StatusCode);
     }
 
@@ -141,12 +141,13 @@ public class JobTests : IClassFixture<ServiceFixture>
     [InlineData("/nopurge", false)]
     public async Task Purge_DropsOnlyPairsOlderThanTheRefreshLifetime(string settingsPath, bool purges)
     {
-        var tokenService = new JWTService(Configuration(settingsPath), _fixture.Settings, NullLogger<JWTService>.Instance);
+        var configuration = Configuration(settingsPath);
+        var tokenService = new JWTService(configuration, _fixture.Settings, NullLogger<JWTService>.Instance);
         tokenService.AddDeprecatedToken(DateTimeOffset.UtcNow.AddMinutes(-61), new TokenPair { AccessToken = "old" });
         tokenService.AddDeprecatedToken(DateTimeOffset.UtcNow.AddMinutes(-59), new TokenPair { AccessToken = "new" });
         using var cancellation = new CancellationTokenSource();
 
-        var run = new PurgeRun(tokenService, Configuration(settingsPath)).RunAsync(cancellation.Token);
+        var run = new PurgeRun(tokenService, configuration).RunAsync(cancellation.Token);
         for (var i = 0; i < 100 && !run.IsCompleted && tokenService.IsTokenDeprecated("old"); i++)
             await Task.Delay(50);
         cancellation.Cancel();
