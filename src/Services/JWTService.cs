@@ -19,7 +19,8 @@ public class JWTService : BaseWebService, ITokenService
     private readonly string _jwtSettingsUrl;
     private readonly ILogger<JWTService> _logger;
     /// <summary>
-    /// Keyed by timestamp, so two pairs added with the same time collide and Add throws.
+    /// Keyed by timestamp, so two pairs added with the same time collide and Add throws. Locked on
+    /// itself, as request threads revoke while the purge runs.
     /// </summary>
     private readonly Dictionary<DateTimeOffset, TokenPair> _tokenByTimeToRemove;
     private JWTSettings? _jwtSettings;
@@ -212,20 +213,24 @@ public class JWTService : BaseWebService, ITokenService
 
         // Keys are copied first so removal does not modify the dictionary while it is being
         // enumerated.
-        foreach (var date in datesToRemove?.ToArray().Select(c => c.Key).ToArray() ?? Array.Empty<DateTimeOffset>())
-            _tokenByTimeToRemove.Remove(date);
+        lock (_tokenByTimeToRemove)
+            foreach (var date in datesToRemove?.ToArray().Select(c => c.Key).ToArray() ?? Array.Empty<DateTimeOffset>())
+                _tokenByTimeToRemove.Remove(date);
     }
 
     public void AddDeprecatedToken(DateTimeOffset date, TokenPair tokenPair)
     {
-        _tokenByTimeToRemove.Add(date, tokenPair);
+        lock (_tokenByTimeToRemove)
+            _tokenByTimeToRemove.Add(date, tokenPair);
     }
 
     public bool IsTokenDeprecated(string token)
     {
         try
         {
-            var deprecatedTokens = _tokenByTimeToRemove.Values.ToArray();
+            TokenPair[] deprecatedTokens;
+            lock (_tokenByTimeToRemove)
+                deprecatedTokens = _tokenByTimeToRemove.Values.ToArray();
 
             if (deprecatedTokens == null || !deprecatedTokens.Any())
                 return false;
@@ -243,7 +248,9 @@ public class JWTService : BaseWebService, ITokenService
     {
         try
         {
-            var deprecatedTokens = _tokenByTimeToRemove.Values.ToArray();
+            TokenPair[] deprecatedTokens;
+            lock (_tokenByTimeToRemove)
+                deprecatedTokens = _tokenByTimeToRemove.Values.ToArray();
 
             if (deprecatedTokens == null || !deprecatedTokens.Any())
                 return false;

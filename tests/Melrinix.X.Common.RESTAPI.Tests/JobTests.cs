@@ -134,6 +134,18 @@ public class JobTests : IClassFixture<ServiceFixture>
         Assert.Equal("Token was invalidated.", exception.Message);
         Assert.True(tokenService.IsRefreshTokenDeprecated(pair.RefreshToken));
         Assert.False(tokenService.IsRefreshTokenDeprecated(Token(minutes: 90)));
+
+        // Revokes on several threads at once all stand.
+        var revoker = new JWTService(Configuration("/settings"), _fixture.Settings, NullLogger<JWTService>.Instance);
+        var start = DateTimeOffset.UtcNow;
+        using var together = new Barrier(4);
+        await Task.WhenAll(Enumerable.Range(0, 4).Select(t => Task.Factory.StartNew(() =>
+        {
+            together.SignalAndWait();
+            for (var i = t; i < 100000; i += 4)
+                revoker.AddDeprecatedToken(start.AddTicks(i), new TokenPair { RefreshToken = i.ToString() });
+        }, CancellationToken.None, TaskCreationOptions.LongRunning, TaskScheduler.Default)));
+        Assert.All(Enumerable.Range(0, 100000).Where(i => i % 997 == 0), i => Assert.True(revoker.IsRefreshTokenDeprecated(i.ToString())));
     }
 
     [Theory]
