@@ -19,7 +19,7 @@ public class JWTService : BaseWebService, ITokenService
     private readonly string _jwtSettingsUrl;
     private readonly ILogger<JWTService> _logger;
     /// <summary>
-    /// Keyed by timestamp, so two pairs added with the same time collide and Add throws. Locked on
+    /// Keyed by timestamp; a pair added at a time already taken is keyed a tick later. Locked on
     /// itself, as request threads revoke while the purge runs.
     /// </summary>
     private readonly Dictionary<DateTimeOffset, TokenPair> _tokenByTimeToRemove;
@@ -221,7 +221,8 @@ public class JWTService : BaseWebService, ITokenService
     public void AddDeprecatedToken(DateTimeOffset date, TokenPair tokenPair)
     {
         lock (_tokenByTimeToRemove)
-            _tokenByTimeToRemove.Add(date, tokenPair);
+            while (!_tokenByTimeToRemove.TryAdd(date, tokenPair))
+                date = date.AddTicks(1);
     }
 
     public bool IsTokenDeprecated(string token)
