@@ -54,7 +54,9 @@ public class JobTests : IClassFixture<ServiceFixture>
     private sealed class PurgeRun(ITokenService tokenService, IConfiguration configuration)
         : DeprecatedTokensService(tokenService, configuration)
     {
-        public Task RunAsync(CancellationToken cancellationToken) => ExecuteAsync(cancellationToken);
+        public Task Run { get; private set; } = Task.CompletedTask;
+
+        protected override Task ExecuteAsync(CancellationToken cancellationToken) => Run = base.ExecuteAsync(cancellationToken);
     }
 
     [Fact]
@@ -157,12 +159,14 @@ public class JobTests : IClassFixture<ServiceFixture>
         var tokenService = new JWTService(configuration, _fixture.Settings, NullLogger<JWTService>.Instance);
         tokenService.AddDeprecatedToken(DateTimeOffset.UtcNow.AddMinutes(-61), new TokenPair { AccessToken = "old" });
         tokenService.AddDeprecatedToken(DateTimeOffset.UtcNow.AddMinutes(-59), new TokenPair { AccessToken = "new" });
-        using var cancellation = new CancellationTokenSource();
+        var purge = new PurgeRun(tokenService, configuration);
 
-        var run = new PurgeRun(tokenService, configuration).RunAsync(cancellation.Token);
-        for (var i = 0; i < 100 && !run.IsCompleted && tokenService.IsTokenDeprecated("old"); i++)
+        await purge.StartAsync(CancellationToken.None);
+        for (var i = 0; i < 100 && !purge.Run.IsCompleted && tokenService.IsTokenDeprecated("old"); i++)
             await Task.Delay(50);
-        cancellation.Cancel();
+        // Stopping ends the loop itself, with no stop token needed to fire.
+        await purge.StopAsync(CancellationToken.None).WaitAsync(TimeSpan.FromSeconds(5));
+        Assert.True(purge.Run.IsCompleted);
 
         Assert.Equal(purges, !tokenService.IsTokenDeprecated("old"));
         Assert.True(tokenService.IsTokenDeprecated("new"));
@@ -176,7 +180,9 @@ public class JobTests : IClassFixture<ServiceFixture>
 
         var exception = await Assert.ThrowsAsync<Exception>(() => tokenService.GetUserAsync(Token()));
         Assert.StartsWith("Could not get JWT settings", exception.Message);
-        await Assert.ThrowsAsync<Exception>(() => new PurgeRun(tokenService, configuration).RunAsync(CancellationToken.None));
+        var purge = new PurgeRun(tokenService, configuration);
+        await purge.StartAsync(CancellationToken.None);
+        await Assert.ThrowsAsync<Exception>(() => purge.Run);
     }
 
     [Fact]
