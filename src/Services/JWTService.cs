@@ -63,12 +63,12 @@ public class JWTService : BaseWebService, ITokenService
                 Throw("Could not get JWT settings from provided source url (" + _jwtSettingsUrl + ").");
         }
 
-        var tokenC = GetTokenClaimsPrincipal(token);
+        var claimsPrincipal = GetTokenClaimsPrincipal(token);
 
         // A token that fails validation yields no user rather than an error.
-        if (tokenC == null) return null;
+        if (claimsPrincipal == null) return null;
         var user = new UserModel();
-        foreach (var claim in tokenC.Claims)
+        foreach (var claim in claimsPrincipal.Claims)
         {
             if (string.IsNullOrWhiteSpace(claim.Value)) continue;
 
@@ -109,8 +109,7 @@ public class JWTService : BaseWebService, ITokenService
 
     private async Task GetJWTSettingsAsync()
     {
-        var newSettings = await this.Operate<JWTSettings>(_jwtSettingsUrl).ConfigureAwait(false);
-        _jwtSettings = newSettings;
+        _jwtSettings = await this.Operate<JWTSettings>(_jwtSettingsUrl).ConfigureAwait(false);
     }
 
     /// <summary>
@@ -138,8 +137,7 @@ public class JWTService : BaseWebService, ITokenService
                 CryptoProviderFactory = new CryptoProviderFactory { CacheSignatureProviders = false }
             };
 
-            var plainToken = new JwtSecurityTokenHandler().ValidateToken(token, validationParameters, out _);
-            return plainToken;
+            return new JwtSecurityTokenHandler().ValidateToken(token, validationParameters, out _);
         }
         catch
         {
@@ -195,8 +193,7 @@ public class JWTService : BaseWebService, ITokenService
                 CryptoProviderFactory = new CryptoProviderFactory { CacheSignatureProviders = false }
             };
 
-            var plainToken = new JwtSecurityTokenHandler().ValidateToken(token, validationParameters, out _);
-            return plainToken;
+            return new JwtSecurityTokenHandler().ValidateToken(token, validationParameters, out _);
         }
         catch
         {
@@ -214,7 +211,7 @@ public class JWTService : BaseWebService, ITokenService
         // Keys are copied first so removal does not modify the dictionary while it is being
         // enumerated.
         lock (_tokenByTimeToRemove)
-            foreach (var date in datesToRemove?.ToArray().Select(c => c.Key).ToArray() ?? Array.Empty<DateTimeOffset>())
+            foreach (var date in datesToRemove.Select(c => c.Key).ToArray())
                 _tokenByTimeToRemove.Remove(date);
     }
 
