@@ -46,12 +46,12 @@ public abstract class BaseController : Melrinix.X.Common.RESTAPI.Controllers.Bas
         if (user == null)
             return Unauthorized();
 
-        HttpContext.Request.Headers.TryGetValue("X-Business-Id", out var baseIds);
-        if (baseIds.Count == 0)
+        HttpContext.Request.Headers.TryGetValue("X-Business-Id", out var businessIdHeaders);
+        if (businessIdHeaders.Count == 0)
             return Unauthorized("BusinessId Is not Provided");
-        if (baseIds.Count > 1)
+        if (businessIdHeaders.Count > 1)
             return Unauthorized("More than one BusinessIds are provided in the header");
-        if (!Guid.TryParse(baseIds[0], out var businessId))
+        if (!Guid.TryParse(businessIdHeaders[0], out var businessId))
             return Unauthorized("BusinessId is not a valid Guid");
 
         // Membership of any role is enough here; the role itself is not checked.
@@ -70,12 +70,12 @@ public abstract class BaseController : Melrinix.X.Common.RESTAPI.Controllers.Bas
         if (user == null)
             return Unauthorized();
 
-        HttpContext.Request.Headers.TryGetValue("X-Business-Id", out var baseIds);
-        if (baseIds.Count == 0)
+        HttpContext.Request.Headers.TryGetValue("X-Business-Id", out var businessIdHeaders);
+        if (businessIdHeaders.Count == 0)
             return Unauthorized("BusinessId Is not Provided");
-        if (baseIds.Count > 1)
+        if (businessIdHeaders.Count > 1)
             return Unauthorized("More than one BusinessIds are provided in the header");
-        if (!Guid.TryParse(baseIds[0], out var businessId))
+        if (!Guid.TryParse(businessIdHeaders[0], out var businessId))
             return Unauthorized("BusinessId is not a valid Guid");
 
         if (!user.RoleByBusiness.ContainsKey(businessId)) 
